@@ -78,7 +78,7 @@ namespace VVVV.Nodes
         public IDiffSpread<EnumEntry> deviceId;
 
         [Import()]
-        public ILogger Flogger;
+        public ILogger FLogger;
         private int deviceHandle;      
 
         #endregion
@@ -93,9 +93,9 @@ namespace VVVV.Nodes
             //
             // Get list of devices and add it as an Enum
             //
-            int numOpenDevices = RCDev.RCEnumerateDevices();
+            int numDevices = RCDev.RCEnumerateDevices();
 
-            if (numOpenDevices < 0)
+            if (numDevices < 0)
             {
                 return; // No devices
             }
@@ -105,7 +105,7 @@ namespace VVVV.Nodes
 
             deviceName.Add("None");
 
-            for (int ii = 0; ii < numOpenDevices; ii++)
+            for (int ii = 0; ii < numDevices; ii++)
             {
                 string id;
 
@@ -189,11 +189,11 @@ namespace VVVV.Nodes
 
             if (deviceHandle < 0)
             {
-                Flogger.Log(LogType.Debug, "RayComposer: Error {0} opening device {1}",deviceHandle, deviceId[0].Name);
+                FLogger.Log(LogType.Debug, "RayComposer: Error {0} opening device {1}",deviceHandle, deviceId[0].Name);
                 return;
             }
 
-            Flogger.Log(LogType.Debug, "RayComposer: Device {0} successfully opened.", deviceId[0].Name);
+            FLogger.Log(LogType.Debug, "RayComposer: Device {0} successfully opened.", deviceId[0].Name);
 
             //
             // Turn on the output if on.
@@ -217,7 +217,7 @@ namespace VVVV.Nodes
                 result = RCDev.RCStartOutput(deviceHandle);
                 if (result < 0)
                 {
-                    Flogger.Log(LogType.Debug, "RayComposer: Error {0} starting Laser Output.",result);
+                    FLogger.Log(LogType.Debug, "RayComposer: Error {0} starting Laser Output.",result);
                     return;
                 }
             }
@@ -226,7 +226,7 @@ namespace VVVV.Nodes
                 result = RCDev.RCStopOutput(deviceHandle);
                 if (result < 0)
                 {
-                    Flogger.Log(LogType.Debug, "RayComposer: Error {0} stoping Laser Output.", result);
+                    FLogger.Log(LogType.Debug, "RayComposer: Error {0} stoping Laser Output.", result);
                 }
             }
         }
@@ -240,7 +240,7 @@ namespace VVVV.Nodes
             int result = RCDev.RCWaitForReady(deviceHandle, 0);
             if (result < 0)
             {
-                Flogger.Log(LogType.Debug, "RayComposer: Error {0} waiting for ready.", result);
+                FLogger.Log(LogType.Debug, "RayComposer: Error {0} waiting for ready.", result);
                 return false;
             }
 
@@ -307,7 +307,7 @@ namespace VVVV.Nodes
 
             if (result < 0)
             {
-                Flogger.Log(LogType.Debug, "RayComposer: Error {0} writing Frame.", result);
+                FLogger.Log(LogType.Debug, "RayComposer: Error {0} writing Frame.", result);
                 return false;
             }
 
@@ -487,7 +487,7 @@ namespace VVVV.Nodes
             int result = RCDev.RCWaitForReady(deviceHandle, 0);
             if (result < 0)
             {
-                Flogger.Log(LogType.Debug, "RayComposer: Error {0} waiting for ready.",result);
+                FLogger.Log(LogType.Debug, "RayComposer: Error {0} waiting for ready.",result);
                 return false;
             }
 
@@ -552,7 +552,7 @@ namespace VVVV.Nodes
             int result = RCDev.RCUniverseWrite(deviceHandle, 0, 0, frame, (uint)count);
             if (result < 0)
             {
-                Flogger.Log(LogType.Debug, "RayComposer: Error {0} writing DMX Data.", result);
+                FLogger.Log(LogType.Debug, "RayComposer: Error {0} writing DMX Data.", result);
                 return;
             }
                         
@@ -564,7 +564,7 @@ namespace VVVV.Nodes
             result = RCDev.RCUniverseUpdate(deviceHandle, 0);
             if (result < 0)
             {
-                Flogger.Log(LogType.Debug, "RayComposer: Error {0} updating Output Universe.", result);
+                FLogger.Log(LogType.Debug, "RayComposer: Error {0} updating Output Universe.", result);
             }
         }
 
@@ -581,7 +581,7 @@ namespace VVVV.Nodes
             int result = RCDev.RCUniverseUpdate(deviceHandle, 1);
             if (result < 0)
             {
-                Flogger.Log(LogType.Debug, "RayComposer: Error {0} updating Input Universe.", result);
+                FLogger.Log(LogType.Debug, "RayComposer: Error {0} updating Input Universe.", result);
                 dmxInput.SliceCount = 0;
                 return;
             }
@@ -593,7 +593,7 @@ namespace VVVV.Nodes
 
             if (result < 0)
             {
-                Flogger.Log(LogType.Debug, "RayComposer: Error {0} reading DMX Data.", result);
+                FLogger.Log(LogType.Debug, "RayComposer: Error {0} reading DMX Data.", result);
                 dmxInput.SliceCount = 0;
                 return;
             }
