@@ -269,7 +269,7 @@ namespace VVVV.Nodes
                 result = RCDev.RCMaxSpeed(deviceHandle);
                 if (result > 0)
                 {
-                    if ((long)sRate >= result)
+                    if (sRate >= result)
                     {
                         sRate = (uint)result;
                     }
@@ -602,7 +602,7 @@ namespace VVVV.Nodes
             dmxInput.SliceCount = count;
             for (int ii = 0; ii < count; ii++)
             {
-                dmxInput[ii] = (double)frame[ii] / 255.0;
+                dmxInput[ii] = frame[ii] / 255.0;
             }
         }
     }
